@@ -562,7 +562,7 @@ namespace Zentevik.LanmeBex.DataSDK.BthFtp
                         writer.WriteValue(di.CreationTime.ToString("yyyyMMddTHHmmss"));
                         writer.WriteStartAttribute("modified");
                         writer.WriteValue(di.LastWriteTime.ToString("yyyyMMddTHHmmss"));
-                        writer.WriteStartAttribute("accessedd");
+                        writer.WriteStartAttribute("accessed");
                         writer.WriteValue(di.LastAccessTime.ToString("yyyyMMddTHHmmss"));
                         writer.WriteEndElement();
                     }
