@@ -87,7 +87,7 @@ namespace BthFtpServer.Tests
             Assert.Contains("Bluetooth FTP Server starting.", log);
             Assert.Contains("Bluetooth root folder: " + root, log);
             Assert.Contains("Bluetooth FTP Server ready.", log);
-            Assert.Matches("Session 1: .*'sub' created", log);
+            Assert.Matches("Session .: SetPath: 'sub' created", log);
             Assert.Equal(2, Regex.Matches(log, "Session .: connection closed").Count);
         }
 
