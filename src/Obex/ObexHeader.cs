@@ -57,38 +57,18 @@ namespace Zentevik.LanmeBex.DataSDK.Obex
         }
 
         /// <summary>
-        /// true if the form carries a 2-byte length
-        /// </summary>
-        private bool HasLength
-        {
-            get
-            {
-                return (mID & 0x80) == 0;
-            }
-        }
-
-        /// <summary>
-        /// bytes the header takes in a packet
-        /// </summary>
-        public int Size
-        {
-            get
-            {
-                return (HasLength ? 3 : 1) + mData.Length;
-            }
-        }
-
-        /// <summary>
         /// write header to a packet
         /// </summary>
         /// <param name="s">packet stream</param>
         public void Write(Stream s)
         {
             s.WriteByte(mID);
-            if (HasLength)
+            // Unicode text and byte sequences carry a length that counts ID and length too
+            if ((mID & 0x80) == 0)
             {
-                s.WriteByte((byte)(Size >> 8));
-                s.WriteByte((byte)Size);
+                int len = mData.Length + 3;
+                s.WriteByte((byte)(len >> 8));
+                s.WriteByte((byte)len);
             }
             s.Write(mData, 0, mData.Length);
         }
@@ -166,14 +146,6 @@ namespace Zentevik.LanmeBex.DataSDK.Obex
         /// </summary>
         public NameHeader(byte[] data)
             : base(Name_ID, data)
-        {
-        }
-
-        /// <summary>
-        /// create from a name
-        /// </summary>
-        public NameHeader(string name)
-            : base(Name_ID, Encoding.BigEndianUnicode.GetBytes(name + "\0"))
         {
         }
 

@@ -125,16 +125,14 @@ namespace Zentevik.LanmeBex.DataSDK.Obex
                 Array.Copy(data, sent, part, 0, len);
                 sent += len;
 
-                if (sent == data.Length)
+                bool last = sent == data.Length;
+                ResponsePacket resp = new ResponsePacket(last ? ResponseCode.OK : ResponseCode.Continue);
+                resp.Add(last ? new EndOfBodyHeader(part) : new BodyHeader(BodyHeader.Body_ID, part));
+                SendPacket(resp);
+                if (last)
                 {
-                    ResponsePacket resp = new ResponsePacket(ResponseCode.OK);
-                    resp.Add(new EndOfBodyHeader(part));
-                    SendPacket(resp);
                     return;
                 }
-                ResponsePacket cont = new ResponsePacket(ResponseCode.Continue);
-                cont.Add(new BodyHeader(BodyHeader.Body_ID, part));
-                SendPacket(cont);
 
                 RequestPacket req = ReceiveRequest();
                 if (req == null)
