@@ -156,9 +156,10 @@ namespace Zentevik.LanmeBex.DataSDK.BthFtp
             {
                 try
                 {
-                    // Reports a formatting failure once. The inner catch stops a second failure
-                    // from escaping to the caller.
-                    RaiseStatusEvent(ex.Message);
+                    // Reports the failure once, not through this method, so a handler that
+                    // throws cannot recurse. The inner catch stops a second failure from escaping
+                    // to the caller.
+                    StatusEvent(this, new FtpStatusEventArgs("Session {0}: {1}", mMyConnectionId, ex.Message));
                 }
                 catch
                 {

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -44,7 +45,7 @@ namespace BthFtpServer.Tests
         /// <summary>
         /// a session of FtpServerSession on one end of a loopback connection, this client on the other
         /// </summary>
-        public static ObexTestClient SpawnSession(string root_path)
+        public static ObexTestClient SpawnSession(string root_path, EventHandler<FtpStatusEventArgs> status_event_handler = null)
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -54,7 +55,7 @@ namespace BthFtpServer.Tests
             listener.Stop();
 
             ObexTestClient client = new ObexTestClient(sock);
-            client.mSessionThread = new Thread(() => FtpServerSession.SpawnSession(server_sock, root_path, (s, e) => client.mStatus.Add(e.StatusInfo)));
+            client.mSessionThread = new Thread(() => FtpServerSession.SpawnSession(server_sock, root_path, status_event_handler ?? ((s, e) => client.mStatus.Add(e.StatusInfo))));
             client.mSessionThread.Start();
             return client;
         }

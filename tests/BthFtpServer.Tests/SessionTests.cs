@@ -31,6 +31,10 @@ namespace BthFtpServer.Tests
 
             Assert.Equal(0xA0, client.End().Code);
             Assert.EndsWith("connection closed", client.mStatus.Last());
+
+            ObexTestClient failing_log = SpawnSession(mRoot, (s, e) => throw new IOException());
+            Assert.Equal(0xA0, failing_log.Connect(0x400).Code);
+            Assert.Equal(0xA0, failing_log.End().Code);
         }
 
         [Fact]
