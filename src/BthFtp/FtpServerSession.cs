@@ -638,6 +638,7 @@ namespace Zentevik.LanmeBex.DataSDK.BthFtp
                         {
                             fs.Write(data, 0, data.Length);
                         }
+                        mConnection.SendResponse(ResponseCode.OK);
                         RaiseStatusEvent("Put request, {0} bytes written to file {1}", data.Length, path);
                     }
                     else

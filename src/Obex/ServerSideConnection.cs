@@ -148,7 +148,7 @@ namespace Zentevik.LanmeBex.DataSDK.Obex
         }
 
         /// <summary>
-        /// answer the packets of a Put: Continue to each part, OK to the final one
+        /// answer the packets of a Put with Continue; the caller answers the final one
         /// </summary>
         /// <param name="put_req">first packet of the transfer</param>
         /// <returns>whole object, null if the client aborted or has gone</returns>
@@ -165,7 +165,6 @@ namespace Zentevik.LanmeBex.DataSDK.Obex
                     }
                     if (req.OpCode == ObexOpCode.Put_F)
                     {
-                        SendResponse(ResponseCode.OK);
                         return ms.ToArray();
                     }
                     SendResponse(ResponseCode.Continue);

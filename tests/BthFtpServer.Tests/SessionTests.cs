@@ -99,7 +99,10 @@ namespace BthFtpServer.Tests
             Assert.Equal(0xA0, client.Request(0x82, Bytes(0x49, new byte[] { 0x65, 0x66 })).Code);
             Assert.Equal(0xA0, client.Request(0x82, Unicode(0x01, "one.txt"), Bytes(0x49, new byte[] { 0x67 })).Code);
             Assert.Equal(0xA0, client.Request(0x82, Unicode(0x01, "empty.txt"), Bytes(0x49, new byte[0])).Code);
-            client.End();
+            Directory.CreateDirectory(Path.Combine(mRoot, "folder"));
+            Assert.Equal(0x90, client.Request(0x02, Unicode(0x01, "folder"), Bytes(0x48, new byte[] { 0x61 })).Code);
+            Assert.Equal(0xD0, client.Request(0x82, Bytes(0x49, new byte[] { 0x62 })).Code);
+            Assert.Equal(0xA0, client.End().Code);
 
             Assert.Equal("abcdef", File.ReadAllText(Path.Combine(mRoot, "parts.txt")));
             Assert.Equal("g", File.ReadAllText(Path.Combine(mRoot, "one.txt")));
