@@ -123,7 +123,7 @@ namespace Zentevik.LanmeBex.DataSDK.BthFtp
 
             if (root_path == null)
             {
-                throw new ArgumentNullException(root_path);
+                throw new ArgumentNullException("root_path");
             }
 
             if (!Directory.Exists(root_path))
