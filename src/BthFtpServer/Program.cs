@@ -138,16 +138,16 @@ namespace Zentevik.LanmeBex.DataSDK.BthFtpServer
 
             try
             {
-                string sLog = "Bluetooth FTP Server";
-                string sSource = "Application";
+                string sSource = "Bluetooth FTP Server";
+                string sLog = "Application";
                 // Creating an event source needs administrative rights. Any failure here is
                 // swallowed and leaves only the text log.
-                if (!EventLog.SourceExists(sLog))
+                if (!EventLog.SourceExists(sSource))
                 {
-                    EventLog.CreateEventSource(sLog, sSource);
+                    EventLog.CreateEventSource(sSource, sLog);
                 }
 
-                EventLog.WriteEntry(sLog, sEvent, logType, id);
+                EventLog.WriteEntry(sSource, sEvent, logType, id);
             }
             catch
             {
