@@ -303,7 +303,7 @@ namespace Zentevik.LanmeBex.DataSDK.BthFtp
             {
                 // Header ID 1 is cast to NameHeader. The first Name header wins. A missing or
                 // empty name means "go to root".
-                string path = dreq.Headers.Where(h => h.ID == 1).Select(h => ((NameHeader)h).Value).FirstOrDefault();
+                string path = dreq.Headers.Where(h => h.ID == NameHeader.Name_ID).Select(h => ((NameHeader)h).Value).FirstOrDefault();
                 if (string.IsNullOrEmpty(path))
                 {
                     // go to root folder
@@ -422,11 +422,11 @@ namespace Zentevik.LanmeBex.DataSDK.BthFtp
             {
                 // ID 0x42 is taken as the Type header and ID 1 as the Name header. A later header
                 // with the same ID replaces an earlier one.
-                if (h.ID == 0x42)
+                if (h.ID == TypeHeader.Type_ID)
                 {
                     type_h = h as TypeHeader;
                 }
-                else if (h.ID == 1)
+                else if (h.ID == NameHeader.Name_ID)
                 {
                     name_h = h as NameHeader;
                 }
@@ -675,7 +675,7 @@ namespace Zentevik.LanmeBex.DataSDK.BthFtp
                 {
                     // Header ID 0x49 carries the whole body in a single final packet. When it is
                     // absent, the request is treated as a delete of the named file or folder.
-                    byte[] data = req.Headers.Where(h => h.ID == 0x49).Select(h => ((EndOfBodyHeader)h).Value).FirstOrDefault();
+                    byte[] data = req.Headers.Where(h => h.ID == EndOfBodyHeader.End_Of_Body_ID).Select(h => ((EndOfBodyHeader)h).Value).FirstOrDefault();
                     if (data != null)
                     {
                         using (FileStream fs = new FileStream(path, FileMode.Create, FileAccess.Write))
@@ -720,7 +720,7 @@ namespace Zentevik.LanmeBex.DataSDK.BthFtp
         /// <returns>path name</returns>
         private string GetPutPathname(RequestPacket req)
         {
-            string filename = req.Headers.Where(h => h.ID == 1).Select(h => ((NameHeader)h).Value).FirstOrDefault();
+            string filename = req.Headers.Where(h => h.ID == NameHeader.Name_ID).Select(h => ((NameHeader)h).Value).FirstOrDefault();
             if (filename == null)
             {
                 mConnection.SendResponse(ResponseCode.BadRequest);
