@@ -258,8 +258,7 @@ namespace Zentevik.LanmeBex.DataSDK.BthFtp
             {
                 // Echoes the client's Target value back as Who so the client can confirm which
                 // service answered.
-                WhoHeader who_h = new WhoHeader(target_h.Value);
-                resp.Add(who_h);
+                resp.Add(new WhoHeader(target_h.Value));
             }
             else
             {
@@ -387,8 +386,7 @@ namespace Zentevik.LanmeBex.DataSDK.BthFtp
             {
                 dp = Path.Combine(dp, folders[i]);
             }
-            DirectoryInfo current_dir = new DirectoryInfo(dp);
-            return current_dir;
+            return new DirectoryInfo(dp);
         }
 
         /// <summary>
