@@ -82,7 +82,7 @@ namespace Zentevik.LanmeBex.DataSDK.BthFtp
         /// status event
         /// </summary>
         public event EventHandler<FtpStatusEventArgs> StatusEvent =
-            (e, h) => { };
+            (sender, args) => { };
 
         /// <summary>
         /// session working folder
@@ -112,8 +112,8 @@ namespace Zentevik.LanmeBex.DataSDK.BthFtp
         /// <summary>
         /// create FTP session
         /// </summary>
-        /// <param name="sock">Bluesocket</param>
-        /// /// <param name="root_path">FTP server folder path</param>
+        /// <param name="sock">Bluetooth socket</param>
+        /// <param name="root_path">FTP server folder path</param>
         private FtpServerSession(Socket sock, string root_path)
         {
             if (sock == null)
@@ -249,7 +249,7 @@ namespace Zentevik.LanmeBex.DataSDK.BthFtp
         {
             RaiseStatusEvent("Get connection request");
 
-            ConnectPacket dreq = (ConnectPacket)req;
+            ConnectPacket connect_req = (ConnectPacket)req;
             ConnectResponsePacket resp = new ConnectResponsePacket(ResponseCode.OK);
             resp.Add(new ConnectionIdHeader(mMyConnectionId));
 
@@ -267,9 +267,9 @@ namespace Zentevik.LanmeBex.DataSDK.BthFtp
 
             // The packet size the client asked for is applied before the response is sent, so the
             // reply and all later packets respect it.
-            mConnection.MaxPacketSize = dreq.MaxPacketLength;
+            mConnection.MaxPacketSize = connect_req.MaxPacketLength;
             mConnection.SendPacket(resp);
-            RaiseStatusEvent("Connected, packet size {0}", dreq.MaxPacketLength);
+            RaiseStatusEvent("Connected, packet size {0}", connect_req.MaxPacketLength);
         }
 
         /// <summary>
@@ -279,12 +279,12 @@ namespace Zentevik.LanmeBex.DataSDK.BthFtp
         private void ProcessSetPathRequest(RequestPacket req)
         {
             ResponseCode resp = ResponseCode.BadRequest;
-            SetPathPacket dreq = req as SetPathPacket;
-            if (dreq == null)
+            SetPathPacket setpath_req = req as SetPathPacket;
+            if (setpath_req == null)
             {
                 RaiseStatusEvent("SetPath opcode, but not SetPath request");
             }
-            else if (dreq.DotDot)
+            else if (setpath_req.DotDot)
             {
                 if (mFolderStack.Count > 0)
                 {
@@ -302,7 +302,7 @@ namespace Zentevik.LanmeBex.DataSDK.BthFtp
             {
                 // Header ID 1 is cast to NameHeader. The first Name header wins. A missing or
                 // empty name means "go to root".
-                string path = dreq.Headers.Where(h => h.ID == NameHeader.Name_ID).Select(h => ((NameHeader)h).Value).FirstOrDefault();
+                string path = setpath_req.Headers.Where(h => h.ID == NameHeader.Name_ID).Select(h => ((NameHeader)h).Value).FirstOrDefault();
                 if (string.IsNullOrEmpty(path))
                 {
                     // go to root folder
@@ -316,7 +316,7 @@ namespace Zentevik.LanmeBex.DataSDK.BthFtp
                 }
                 else
                 {
-                    resp = SetPath(path, dreq.NoCreate);
+                    resp = SetPath(path, setpath_req.NoCreate);
                 }
             }
             mConnection.SendResponse(resp);
@@ -377,16 +377,16 @@ namespace Zentevik.LanmeBex.DataSDK.BthFtp
         /// <returns>directory information</returns>
         private DirectoryInfo GetCurrentDir()
         {
-            string dp = mRootPath;
+            string dir_path = mRootPath;
             // Stack.ToArray returns the top item first, so the loop walks backwards to join
             // folders from the root outwards. For example, pushing "a" then "b" gives the array
             // ["b","a"] and the path root\a\b.
             string[] folders = mFolderStack.ToArray();
             for (int i = folders.Length-1; i >= 0; --i)
             {
-                dp = Path.Combine(dp, folders[i]);
+                dir_path = Path.Combine(dir_path, folders[i]);
             }
-            return new DirectoryInfo(dp);
+            return new DirectoryInfo(dir_path);
         }
 
         /// <summary>
