@@ -17,7 +17,7 @@ namespace Zentevik.LanmeBex.DataSDK.BthFtpServer
         /// <summary>
         /// FTP server
         /// </summary>
-        private static BthFtp.FtpServer mFtpServer = null;
+        private static FtpServer mFtpServer = null;
         /// <summary>
         /// name of free-text log file
         /// If the server is executed by local service, log file name is
@@ -66,7 +66,7 @@ namespace Zentevik.LanmeBex.DataSDK.BthFtpServer
                 }
 
                 WriteEventLog(EventLogEntryType.Information, "Bluetooth root folder: " + root_path, 2);
-                mFtpServer = new Zentevik.LanmeBex.DataSDK.BthFtp.FtpServer(root_path, OnFtpStatusEvent);
+                mFtpServer = new FtpServer(root_path, OnFtpStatusEvent);
                 WriteEventLog(EventLogEntryType.Information, "Bluetooth FTP Server ready.", 3);
                 // Sleeps forever while the server handles sessions on other threads, so the
                 // "exiting" entry below is reached only if this call is interrupted.
