@@ -7,7 +7,7 @@ using static BthFtpServer.Tests.ObexTestClient;
 namespace BthFtpServer.Tests
 {
     /// <summary>
-    /// the jobs of one client session, through FtpServerSession.SpawnSession on a loopback connection
+    /// what one client session does, through FtpServerSession.SpawnSession on a loopback connection
     /// </summary>
     public class SessionTests
     {
